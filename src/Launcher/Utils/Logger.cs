@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace CyneNex.Sources
+{
+	enum MessageType { INFO, ERROR, WARNING }
+}
