@@ -85,7 +85,7 @@ namespace CyneNex.Sources
         public void SaveSession(string session) => SaveEncryptedString("Session", session);
         public string GetSession() => GetEncryptedString("Session");
 
-        public void SetCustomResolution(bool value) => SetBoolValue("CustomResolution", value);
+        public void SetCustomResolution(bool isCustomResolution) => SetBoolValue("CustomResolution", isCustomResolution);
         internal bool IsCustomResolution() => GetBoolValue("CustomResolution");
         internal void SetWindowWidth(int value) => SetIntValue("WindowWidth", value);
         internal string GetWindowWidth() => GetIntValue("WindowWidth", 854).ToString();

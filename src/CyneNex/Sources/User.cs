@@ -1,4 +1,3 @@
-using CyneNex.Properties;
 using System;
 using System.Windows;
 

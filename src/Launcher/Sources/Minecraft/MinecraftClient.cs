@@ -85,9 +85,9 @@ namespace CyneNex.Sources.Minecraft
 			return result;
 		}
 
-		public bool Launch(bool debug) => Launch(string.Empty, debug);
+		public bool Launch(bool debug = false) => Launch(string.Empty, debug);
 
-		public bool Launch(string token, bool debug)
+		public bool Launch(string token, bool debug = false)
 		{
 			var args = CreateStartArguments(token).ToString();
 			

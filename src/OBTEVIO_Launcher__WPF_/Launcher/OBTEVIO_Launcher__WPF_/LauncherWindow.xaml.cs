@@ -163,7 +163,7 @@ namespace CyneNex
                 }
                 this.Dispatcher.Invoke(new Action(() =>
                 {
-                    Process.Start($"{Config.UpdaterDirectoty}OBTEVIOUpdater.exe");
+                    Process.Start($"{Config.UpdaterDirectoty}L4PUpdater.exe");
                     Application.Current.Shutdown(0);
                 }));
             }

@@ -1,0 +1,20 @@
+using CyneNex.Sources;
+using System.Configuration;
+using System.Linq;
+using System.Windows;
+
+namespace CyneNex
+{
+    public partial class App : Application
+    {
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            Config.DebugMode = e.Args.Contains("--debug");
+            Config.Manager = new ConfigManager();
+            Config.APIHandler = new API(ConfigurationManager.AppSettings["APIAddress"] ?? "https://game-portal.example/api/");
+            Config.CurrentUser = new User();
+            new Launcher().Show();
+        }
+    }
+}

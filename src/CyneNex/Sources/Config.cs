@@ -1,0 +1,21 @@
+using System;
+
+namespace CyneNex.Sources
+{
+    /// <summary>
+    /// Общие настройки и объекты лаунчера, заполняются при запуске (App)
+    /// </summary>
+    static class Config
+    {
+        public static API APIHandler;
+        public static ConfigManager Manager;
+        public static User CurrentUser;
+        public static News LastNews;
+        public static bool DebugMode;
+        public static string UserAgent = "CyneNex/3.8";
+        public static string RootDirectory = $"{Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)}\\.cynenex\\";
+        public static string ClientsDirectory => $"{RootDirectory}versions\\";
+        public static string LauncherDirectory = $"{RootDirectory}launcher\\";
+        public static string UpdaterDirectoty = LauncherDirectory;
+    }
+}
