@@ -1,0 +1,25 @@
+using CyneNex.Sources;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace CyneNex.Tests
+{
+    public class ReportTests : Fixture
+    {
+        [Fact]
+        public void RepeatedReportsReachTheServerOnceWithTheirCount()
+        {
+            StartServer();
+            LogIn();
+            Logger.Report("Не удалось обновить файл: mods/a.jar");
+            Logger.Report("Не удалось обновить файл: mods/a.jar");
+
+            Logger.SendMessages();
+
+            string reports = File.ReadAllText(Data + "reports.txt");
+            Assert.Contains("[error] Report from: player;", reports);
+            Assert.Single(reports.Split('\n').Where(line => line.Contains("• Не удалось обновить файл: mods/a.jar [2];")));
+        }
+    }
+}
