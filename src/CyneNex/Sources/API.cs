@@ -43,7 +43,7 @@ namespace CyneNex.Sources
             {
                 using (WebResponse response = Send(method, fields))
                 using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-                    return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<T>(reader.ReadToEnd());
+                    return new JavaScriptSerializer().Deserialize<T>(reader.ReadToEnd());
             }
             catch (Exception e)
             {
