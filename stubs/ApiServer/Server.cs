@@ -100,7 +100,7 @@ namespace ApiServer
                     string file = app.ContainsKey("File") ? DataFile("apps", (string)app["File"]) : null;
                     return new { Version = app["Version"], Changelog = app["Changelog"], Checksum = file == null ? null : MD5(File.ReadAllBytes(file)) };
                 case "login":
-                    Dictionary<string, object> user = Read<List<Dictionary<string, object>>>("users.json").FirstOrDefault(u => (string)u["Login"] == form["login"]);
+                    Dictionary<string, object> user = User(form["login"]);
                     if (user == null || (string)user["Password"] != form["password"])
                         return new { Login = false, Reason = "incorrect_data" };
                     if (!(bool)user["Activated"])
@@ -157,8 +157,10 @@ namespace ApiServer
             lock (Sessions)
                 if (session == null || !Sessions.TryGetValue(session, out login))
                     return null;
-            return Read<List<Dictionary<string, object>>>("users.json").First(u => (string)u["Login"] == login);
+            return User(login);
         }
+
+        Dictionary<string, object> User(string login) => Read<List<Dictionary<string, object>>>("users.json").FirstOrDefault(u => (string)u["Login"] == login);
 
         static string MD5(byte[] bytes)
         {

@@ -26,11 +26,9 @@ namespace CyneNex.Tests
         {
             StartServer();
             LogIn();
-            Directory.CreateDirectory(Root + "assets/indexes");
-            File.WriteAllText(Root + "assets/indexes/1.12.json", "{\"objects\":{}}");
-            Directory.CreateDirectory(Root + "versions/vanilla");
-            File.WriteAllText(Root + "versions/vanilla/vanilla.jar", "jar");
-            File.WriteAllText(Root + "versions/vanilla/vanilla.json", "{\"Title\":\"old\"}");
+            Write(Root + "assets/indexes/1.12.json", "{\"objects\":{}}");
+            Write(Root + "versions/vanilla/vanilla.jar", "jar");
+            Write(Root + "versions/vanilla/vanilla.json", "{\"Title\":\"old\"}");
 
             CompleteUpdateArgs update = UpdateClient("vanilla");
 

@@ -56,6 +56,12 @@ namespace CyneNex.Tests
             Config.CurrentUser = new User();
         }
 
+        protected static void Write(string path, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
+
         protected void LogIn(string login = "player", string password = "secret")
         {
             Assert.Equal(UserAuthResult.Successful, Config.CurrentUser.Authorization(login, password));

@@ -18,12 +18,6 @@ namespace CyneNex.Tests
             Download = new Download { Required = new Required { libraries = new List<MinecraftFile>(), natives = new List<MinecraftFile>() }, Optional = new List<MinecraftFile>() }
         };
 
-        void Write(string path, string text)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            System.IO.File.WriteAllText(path, text);
-        }
-
         [Fact]
         public void LoadClientRefusesMissingAndUnreadableClients()
         {

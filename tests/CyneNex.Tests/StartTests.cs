@@ -39,8 +39,7 @@ namespace CyneNex.Tests
         public void PrepareUpdaterReplacesAnOutdatedUpdater()
         {
             StartServer();
-            Directory.CreateDirectory(Config.UpdaterDirectoty);
-            File.WriteAllText(Config.UpdaterDirectoty + "L4PUpdater.exe", "old updater");
+            Write(Config.UpdaterDirectoty + "L4PUpdater.exe", "old updater");
 
             Assert.True(LauncherCore.PrepareUpdater());
 
