@@ -49,6 +49,7 @@ namespace CyneNex.Tests
                 list = e.AvailaibleServers;
                 updated.Set();
             };
+            servers.StartUpdateServers();
 
             Assert.True(updated.WaitOne(10000));
             servers.StopUpdateServers();

@@ -1,6 +1,5 @@
 using CyneNex.Sources;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 namespace CyneNex.Tests
@@ -19,7 +18,7 @@ namespace CyneNex.Tests
 
             string reports = File.ReadAllText(Data + "reports.txt");
             Assert.Contains("[error] Report from: player;", reports);
-            Assert.Single(reports.Split('\n').Where(line => line.Contains("• Не удалось обновить файл: mods/a.jar [2];")));
+            Assert.Single(reports.Split('\n'), line => line.Contains("• Не удалось обновить файл: mods/a.jar [2];"));
         }
     }
 }

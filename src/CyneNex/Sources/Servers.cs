@@ -13,7 +13,7 @@ namespace CyneNex.Sources
         public delegate void OnUpdateContainer(UpdateServerArgs e);
         public event OnUpdateContainer OnUpdate;
 
-        public Servers() => _OnUpdate = new Timer(UpdateServerList, null, 0, _Timeout);
+        public Servers() => _OnUpdate = new Timer(UpdateServerList, null, Timeout.Infinite, _Timeout);
 
         public void StopUpdateServers() => _OnUpdate.Change(0, Timeout.Infinite);
 

@@ -349,7 +349,6 @@ namespace CyneNex
                 AddToUIConsole("Обновление списка серверов...");
                 ServerUpdate = new Servers();
                 ServerUpdate.OnUpdate += new Servers.OnUpdateContainer(OnUpdateServerList);
-                return;
             }
             ServerUpdate.StartUpdateServers();
         }
