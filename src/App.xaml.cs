@@ -11,6 +11,8 @@ namespace CyneNex
         {
             base.OnStartup(e);
             Config.DebugMode = e.Args.Contains("--debug");
+            Config.ContentAddress = ConfigurationManager.AppSettings["ContentAddress"] ?? Config.ContentAddress;
+            Config.AssetIndexAddress = ConfigurationManager.AppSettings["AssetIndexAddress"] ?? Config.AssetIndexAddress;
             Config.Manager = new ConfigManager();
             Config.APIHandler = new API(ConfigurationManager.AppSettings["APIAddress"] ?? "https://game-portal.example/api/");
             Config.CurrentUser = new User();

@@ -39,7 +39,7 @@ namespace CyneNex.Sources
         {
             try
             {
-                HttpWebRequest fileToReq = (HttpWebRequest) HttpWebRequest.Create($"https://contoso.example/oberton/indexes/{index.Version}.json");
+                HttpWebRequest fileToReq = (HttpWebRequest) HttpWebRequest.Create($"{Config.AssetIndexAddress}{index.Version}.json");
                 fileToReq.UserAgent = Config.UserAgent;
                 fileToReq.Headers.Add("Accept-Encoding", "gzip, deflate");
                 fileToReq.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;

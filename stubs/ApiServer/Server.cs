@@ -1,6 +1,8 @@
 // Stand-in for the game portal's web API (the portal's own server and sign-in service, which can't be had here).
 // It answers every request that CyneNex.Sources.API sends, in the shapes API reads, from the data folder beside it:
-// users.json, news.json, servers.json, clients/NAME.json, apps/UUID.json with the files they name,
+// users.json, news.json, servers.json, clients/NAME.json, apps/UUID.json with the files they name (java.zip holds a
+// placeholder bin/java.exe, not a real Java), files/ served under /files/ (the avatar; the clients' files, asset indexes
+// and asset objects under clients/NAME/, indexes/ and objects/, for the launcher's ContentAddress and AssetIndexAddress),
 // maintenance.txt (while it exists the API is in maintenance, its text is the reason), and reports.txt (reports are appended).
 // Start: mono ApiServer.exe PORT [DATA_FOLDER]; the launcher's API address is then http://127.0.0.1:PORT/api/
 using System;

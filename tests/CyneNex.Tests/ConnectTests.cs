@@ -10,31 +10,40 @@ namespace CyneNex.Tests
 {
     public class ConnectTests : Fixture
     {
+        readonly List<UpdateArgs> Progress = new List<UpdateArgs>();
+
         CompleteUpdateArgs UpdateClient(string name)
         {
             CompleteUpdateArgs result = null;
             ManualResetEvent done = new ManualResetEvent(false);
             MinecraftClientExplorer explorer = new MinecraftClientExplorer();
             explorer.OnClientUpdated += arg => { result = arg; done.Set(); };
+            explorer.OnClientUpdate += arg => { lock (Progress) Progress.Add(arg); };
             explorer.UpdateClientAsync(name);
             Assert.True(done.WaitOne(20000));
             return result;
         }
 
         [Fact]
-        public void ConnectUpdatesTheClientAndBuildsItsCommandLine()
+        public void ConnectUpdatesTheClientFromAnEmptyGameFolderAndBuildsItsCommandLine()
         {
             StartServer();
             LogIn();
-            Write(Root + "assets/indexes/1.12.json", "{\"objects\":{}}");
-            Write(Root + "versions/vanilla/vanilla.jar", "jar");
-            Write(Root + "versions/vanilla/vanilla.json", "{\"Title\":\"old\"}");
+            Config.Manager.SetUsingAlternativeAssetsServer(true);
 
             CompleteUpdateArgs update = UpdateClient("vanilla");
 
             Assert.Equal(ClientUpdateResult.Completed, update.Result);
             Assert.Equal("Vanilla 1.12", update.Client.Title);
-            Assert.Equal(File.ReadAllText(Data + "clients/vanilla.json"), File.ReadAllText(Root + "versions/vanilla/vanilla.json"));
+            foreach (var (served, downloaded) in new[] {
+                ("clients/vanilla.json", "versions/vanilla/vanilla.json"),
+                ("files/indexes/1.12.json", "assets/indexes/1.12.json"),
+                ("files/clients/vanilla/vanilla.jar", "versions/vanilla/vanilla.jar"),
+                ("files/objects/4a/4a71faf594996de7234c7a0f3a4df865ed864a99", "assets/objects/4a/4a71faf594996de7234c7a0f3a4df865ed864a99") })
+                Assert.Equal(File.ReadAllBytes(Data + served), File.ReadAllBytes(Root + downloaded));
+            Assert.Equal(2, Progress.Count);
+            Assert.Equal(100f, Progress.Max(args => args.ProgressPercentage));
+            Assert.Empty(update.Client.GetOutdatedFiles());
 
             string token = Config.APIHandler.GetLauchToken(Config.CurrentUser.Session, update.Client.Legacy).Token;
             Config.DebugMode = true;
@@ -63,26 +72,6 @@ namespace CyneNex.Tests
             StartServer();
             Assert.Equal(ClientUpdateResult.ClientNotFouded, UpdateClient("unknown").Result);
             Assert.Throws<LaunchException>(() => Config.APIHandler.GetLauchToken("stale", false));
-        }
-
-        [Fact]
-        public void DownloadFilesFetchesEachFileAndReportsProgress()
-        {
-            StartServer();
-            List<OutdatedFile> files = new[] { "vanilla.jar", "avatar.png" }
-                .Select(name => new OutdatedFile { Path = Root + "downloads/" + name, Url = Server.Address + "files/" + name, Size = 1 }).ToList();
-            List<DownloadingProgressArgs> progress = new List<DownloadingProgressArgs>();
-            DownloadingStatus? status = null;
-            Updater updater = new Updater();
-            updater.OnProgressChanged += args => { lock (progress) progress.Add(args); };
-            updater.OnCompleted += args => status = args.Status;
-
-            updater.DownloadFiles(files);
-
-            Assert.Equal(DownloadingStatus.Completed, status);
-            Assert.Equal(2, progress.Count);
-            Assert.Equal(100f, progress.Max(args => args.ProgressPercentage));
-            Assert.Equal(File.ReadAllBytes(Data + "files/avatar.png"), File.ReadAllBytes(Root + "downloads/avatar.png"));
         }
     }
 }

@@ -53,6 +53,8 @@ namespace CyneNex.Tests
             Server = new ApiServer.Server(port, Data);
             Server.Start();
             Config.APIHandler = new API($"{Server.Address}api/");
+            Config.ContentAddress = $"{Server.Address}files/";
+            Config.AssetIndexAddress = $"{Server.Address}files/indexes/";
             Config.CurrentUser = new User();
         }
 

@@ -58,7 +58,7 @@ namespace CyneNex.Tests
             List<OutdatedFile> files = client.GetOutdatedFiles();
 
             Assert.Equal(new[] { "libraries/changed.jar", "natives/lwjgl.dll", "servers.dat" }, files.Select(file => file.Path.Substring(client.Directory.Length)));
-            Assert.Equal("http://content.example/clients/vanilla/servers.dat", files[2].Url);
+            Assert.Equal(Config.ContentAddress + "clients/vanilla/servers.dat", files[2].Url);
         }
 
         [Fact]

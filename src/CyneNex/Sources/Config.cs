@@ -13,6 +13,8 @@ namespace CyneNex.Sources
         public static News LastNews;
         public static bool DebugMode;
         public static string UserAgent = "CyneNex/3.8";
+        public static string ContentAddress = "http://content.example/";
+        public static string AssetIndexAddress = "https://contoso.example/oberton/indexes/";
         public static string RootDirectory = $"{Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)}\\.cynenex\\";
         public static string ClientsDirectory => $"{RootDirectory}versions\\";
         public static string LauncherDirectory = $"{RootDirectory}launcher\\";

@@ -201,7 +201,7 @@ namespace CyneNex.Sources.Minecraft
 					result.Add(new OutdatedFile()
 					{
 						Path = path,
-						Url = $"http://content.example/clients/{ID}/{file.File}",
+						Url = $"{Config.ContentAddress}clients/{ID}/{file.File}",
 						Size = file.Size
 					});
 				}
@@ -220,7 +220,7 @@ namespace CyneNex.Sources.Minecraft
 						result.Add(new OutdatedFile()
 						{
 							Path = path,
-							Url = $"http://content.example/clients/{ID}/{file.File}",
+							Url = $"{Config.ContentAddress}clients/{ID}/{file.File}",
 							Size = file.Size
 						});
 					}
@@ -232,7 +232,7 @@ namespace CyneNex.Sources.Minecraft
 
 		public List<OutdatedFile> GetAssetsOutdatedFiles()
 		{
-			string host = Config.Manager.IsUsingAlternativeAssetsServer() ? "content.example/objects" : "resources.download.minecraft.net";
+			string host = Config.Manager.IsUsingAlternativeAssetsServer() ? $"{Config.ContentAddress}objects" : "http://resources.download.minecraft.net";
 
 			List<OutdatedFile> result = new List<OutdatedFile>();
 
@@ -256,7 +256,7 @@ namespace CyneNex.Sources.Minecraft
 						result.Add(new OutdatedFile()
 						{
 							Path = path,
-							Url = $"http://{host}/{hash.Remove(2)}/{hash}",
+							Url = $"{host}/{hash.Remove(2)}/{hash}",
 							Size = file.Size
 						});
 					}
