@@ -15,6 +15,7 @@ namespace CyneNex.Sources
         private ParallelOptions po = new ParallelOptions();
         private int CountFiles;
         private int DownloadedFiles;
+        private bool WebError;
 
         public event OnDownloadingProgressChanged OnProgressChanged;
         public event OnDownloadingCompleted OnCompleted;
@@ -79,7 +80,7 @@ namespace CyneNex.Sources
             }
             catch (OperationCanceledException)
             {
-                OnCompleted(new DownloadingResultArgs(DownloadingStatus.Canceled));
+                OnCompleted(new DownloadingResultArgs(WebError ? DownloadingStatus.Error : DownloadingStatus.Canceled));
                 return;
             }
 
@@ -158,7 +159,7 @@ namespace CyneNex.Sources
                 Logger.Report(e, "Не удалось обновить файл: " + file.Path.Replace(Config.RootDirectory, ""), true);
                 if (e is WebException)
                 {
-                    OnCompleted(new DownloadingResultArgs(DownloadingStatus.Error));
+                    WebError = true;
                     cts.Cancel(true);
                 }
             }

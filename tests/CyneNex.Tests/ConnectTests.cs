@@ -60,10 +60,29 @@ namespace CyneNex.Tests
             Assert.Contains("-Xmx2048M", launches[0]);
             Assert.Contains("net.minecraft.client.main.Main", launches[0]);
             Assert.Contains("--username player", launches[0]);
+            Assert.Contains($"-Djava.library.path=\"{Root}versions\\vanilla\\natives\" ", launches[0]);
+            Assert.Contains($"-cp \"{Root}versions\\vanilla\\vanilla.jar\" ", launches[0]);
+            Assert.Contains($"--assetsDir \"{Root}assets\" --assetIndex 1.12 --gameDir \"{Root}versions\\vanilla\" ", launches[0]);
             Assert.Contains("--accessToken *** --versionType release --width 1280 --height 720 --server mc.game-portal.example", launches[0]);
             Assert.DoesNotContain(token, launches[0]);
             Assert.DoesNotContain("--port", launches[0]);
             Assert.EndsWith("--server mc.game-portal.example --port 25566", launches[1]);
+        }
+
+        [Fact]
+        public void AFailedDownloadEndsTheUpdateOnceWithError()
+        {
+            StartServer();
+            Updater updater = new Updater();
+            List<DownloadingStatus> results = new List<DownloadingStatus>();
+            updater.OnCompleted += args => { lock (results) results.Add(args.Status); };
+            updater.OnProgressChanged += args => { };
+
+            updater.DownloadFiles(new List<OutdatedFile> {
+                new OutdatedFile { Path = Root + "versions/vanilla/vanilla.jar", Url = Config.ContentAddress + "clients/vanilla/vanilla.jar", Size = 3 },
+                new OutdatedFile { Path = Root + "versions/vanilla/absent.jar", Url = Config.ContentAddress + "clients/vanilla/absent.jar", Size = 1 } });
+
+            Assert.Equal(DownloadingStatus.Error, Assert.Single(results));
         }
 
         [Fact]

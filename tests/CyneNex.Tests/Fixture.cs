@@ -11,11 +11,11 @@ using Xunit;
 namespace CyneNex.Tests
 {
     /// <summary>
-    /// Each test gets its own game folder and, when asked, the API stand-in on a free loopback port with a copy of its data
+    /// Each test gets its own game folder (with a space in its path, as under a user's profile) and, when asked, the API stand-in on a free loopback port with a copy of its data
     /// </summary>
     public abstract class Fixture : IDisposable
     {
-        protected readonly string Root = Path.Combine(Path.GetTempPath(), "cynenex-" + Guid.NewGuid().ToString("N")) + "/";
+        protected readonly string Root = Path.Combine(Path.GetTempPath(), "cynenex user " + Guid.NewGuid().ToString("N")) + "/";
         protected string Data => Root + "data/";
         protected ApiServer.Server Server;
 

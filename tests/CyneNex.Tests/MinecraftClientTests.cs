@@ -62,6 +62,18 @@ namespace CyneNex.Tests
         }
 
         [Fact]
+        public void LaunchLeavesOutWhatTheClientAndUserLack()
+        {
+            Config.DebugMode = true;
+
+            Assert.False(Client("vanilla").Launch("token"), "no Java here");
+
+            string launch = System.IO.File.ReadAllLines(Config.LauncherDirectory + "launch4play.log").Single(line => line.Contains("Start minecraft with arguments:"));
+            Assert.DoesNotContain("--uuid", launch);
+            Assert.Contains("--username player --accessToken ***", launch);
+        }
+
+        [Fact]
         public void ClearModsFolderKeepsOnlyAllowedMods()
         {
             MinecraftClient client = Client("modded");

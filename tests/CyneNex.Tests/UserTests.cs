@@ -28,8 +28,11 @@ namespace CyneNex.Tests
         {
             StartServer();
             LogIn();
+            Config.Manager.SaveSession(Config.CurrentUser.Session);
+            Config.Manager.SaveUserLogin(Config.CurrentUser.Login);
+            Assert.Equal("player", new ConfigManager().GetUserLogin());
             User autologin = new User();
-            Assert.Equal(UserDataResult.Successful, autologin.LoadUserData(Config.CurrentUser.Session));
+            Assert.Equal(UserDataResult.Successful, autologin.LoadUserData(new ConfigManager().GetSession()));
             Assert.True(autologin.Authorized);
             Assert.Equal("player", autologin.Login);
             Assert.Equal(UserDataResult.IncorrectSessid, new User().LoadUserData("stale"));

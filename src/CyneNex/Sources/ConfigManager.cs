@@ -48,7 +48,7 @@ namespace CyneNex.Sources
             string value = @default;
             try
             {
-                byte[] bytes = Encoding.Default.GetBytes((string) strValue);
+                byte[] bytes = Convert.FromBase64String((string) strValue);
                 bytes = ProtectedData.Unprotect(bytes, Secret, DataProtectionScope.CurrentUser);
                 value = Encoding.Default.GetString(bytes);
             }
@@ -68,7 +68,7 @@ namespace CyneNex.Sources
             {
                 byte[] bytes = Encoding.Default.GetBytes(value);
                 bytes = ProtectedData.Protect(bytes, Secret, DataProtectionScope.CurrentUser);
-                value = Encoding.Default.GetString(bytes);
+                value = Convert.ToBase64String(bytes);
             }
             catch
             {

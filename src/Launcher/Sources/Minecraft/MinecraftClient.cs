@@ -299,12 +299,12 @@ namespace CyneNex.Sources.Minecraft
 				.AddJava("-Xss1M -Xmn128M -XX:+UnlockExperimentalVMOptions -XX:+UseG1GC -XX:G1NewSizePercent=20 -XX:G1ReservePercent=20 -XX:MaxGCPauseMillis=50 -XX:G1HeapRegionSize=32M")
 				.AddJava("-Xms" + allocatedMemory.ToString() + "M")
 				.AddJava("-Xmx" + allocatedMemory.ToString() + "M")
-				.AddJava("-Djava.library.path", Directory + NativesPath)
-				.AddJava("-Dminecraft.client.jar", minecraftJarPath)
+				.AddJava("-Djava.library.path", $"\"{Directory + NativesPath}\"")
+				.AddJava("-Dminecraft.client.jar", $"\"{minecraftJarPath}\"")
 				.SetMainClass(MainClass)
-				.Add("--assetsDir", Config.RootDirectory + AssetPath)
+				.Add("--assetsDir", $"\"{Config.RootDirectory + AssetPath}\"")
 				.Add("--assetIndex", Assets)
-				.Add("--gameDir", Directory.TrimEnd('\\'))
+				.Add("--gameDir", $"\"{Directory.TrimEnd('\\')}\"")
 				.Add("--uuid", Config.CurrentUser.UUID)
 				.Add("--username", Config.CurrentUser.Login ?? "player")
 				.Add(Legacy ? "--session" : "--accessToken",
@@ -318,7 +318,7 @@ namespace CyneNex.Sources.Minecraft
 			}
 			classpath.Append(minecraftJarPath);
 
-			result.SetClasspath(classpath.ToString());
+			result.SetClasspath($"\"{classpath}\"");
 
 			if (Config.Manager.IsCustomResolution())
 			{
@@ -414,6 +414,8 @@ namespace CyneNex.Sources.Minecraft
 
 		public Arguments Add(string argument, string value)
 		{
+			if (argument == null || value == null) return this;
+
 			client.Add(argument.Trim(Trimmable), value.Trim(Trimmable));
 
 			return this;
