@@ -41,7 +41,7 @@ namespace CyneNex
         {
             LauncherViewModel = new LauncherViewModel();
             this.DataContext = LauncherViewModel;
-            Logger.AddToLog(string.Format("Start CyneNex {0}", "3.8"), MessageType.INFO);
+            Logger.AddToLog(string.Format("Start CyneNex {0}", Config.Version), MessageType.INFO);
             Animations = new Animator(this.Dispatcher);
             InitializeComponent();
             _Console.IsHitTestVisible = Config.DebugMode;
@@ -499,7 +499,7 @@ namespace CyneNex
                 AllocatedMemory.Content = Config.Manager.GetAllocatedMemory(1536) + " MB";
                 UsePortableJava.IsChecked = new bool?(Config.Manager.IsUsingPortableJava(true));
                 UseAlternativeAssetsServer.IsChecked = new bool?(Config.Manager.IsUsingAlternativeAssetsServer());
-                VersionLabel.Content = "Версия " + "3.8";
+                VersionLabel.Content = "Версия " + Config.Version;
             }
             SettingsOpen = !SettingsOpen;
         }

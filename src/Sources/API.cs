@@ -14,7 +14,7 @@ namespace CyneNex.Sources
     /// </summary>
     class API
     {
-        const string ConnectionError = "error_getting_data";
+        public const string ConnectionError = "error_getting_data";
         private readonly string Address;
 
         public bool IsAPIAvialable { get; private set; }

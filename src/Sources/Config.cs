@@ -12,7 +12,8 @@ namespace CyneNex.Sources
         public static User CurrentUser;
         public static News LastNews;
         public static bool DebugMode;
-        public static string UserAgent = "CyneNex/3.8";
+        public const string Version = "3.8";
+        public static string UserAgent = "CyneNex/" + Version;
         public static string ContentAddress = "http://content.example/";
         public static string AssetIndexAddress = "https://contoso.example/oberton/indexes/";
         public static string RootDirectory = $"{Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)}\\.cynenex\\";

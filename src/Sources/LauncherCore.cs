@@ -9,7 +9,7 @@ namespace CyneNex.Sources
             APIVersionResponse resultLauncherInformation = Config.APIHandler.GetVersionInfo("YOUR_LAUNCHER_UUID");
             if (!string.IsNullOrEmpty(resultLauncherInformation.Error))
             {
-                if (resultLauncherInformation.Error == "error_getting_data")
+                if (resultLauncherInformation.Error == API.ConnectionError)
                     return AppUpdateResult.ConnectionError;
                 else
                     return AppUpdateResult.WrongUUID;
@@ -21,7 +21,7 @@ namespace CyneNex.Sources
                     Logger.AddToLog("Нарушение совместимости с API. Сообщите в поддержку или переустановите лаунчер, скачав с сайта https://contoso.example", MessageType.ERROR);
                     return AppUpdateResult.MailformedResponse;
                 }
-                else if (resultLauncherInformation.Version == "3.8")
+                else if (resultLauncherInformation.Version == Config.Version)
                     return AppUpdateResult.Actual;
                 else
                 {

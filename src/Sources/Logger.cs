@@ -20,7 +20,7 @@ namespace CyneNex.Sources
                 CheckFile();
                 using (StreamWriter addLogToFile = new StreamWriter(LogFileDirectory + LogFileName, true, Encoding.UTF8))
                 {
-                    addLogToFile.WriteLine("[{0:dd.MM.yyyy HH:mm:ss}][{1}][{2}] {3}", DateTime.Now.ToString(), "3.8", messageType.ToString("g"), message.Trim());
+                    addLogToFile.WriteLine("[{0:dd.MM.yyyy HH:mm:ss}][{1}][{2}] {3}", DateTime.Now.ToString(), Config.Version, messageType.ToString("g"), message.Trim());
                     addLogToFile.Close();
                 }
             }

@@ -36,7 +36,7 @@ namespace CyneNex.Sources
         public UserAuthResult Authorization(string login, string password)
         {
             APILoginResponse response = _API.Login(login.Trim(), password.Trim());
-            if (response.Reason == "error_getting_data")
+            if (response.Reason == API.ConnectionError)
                 return UserAuthResult.BadConnection;
             if (response.Login)
             {
@@ -59,7 +59,7 @@ namespace CyneNex.Sources
         public UserDataResult LoadUserData(string session = "")
         {
             APIDataResponse response = _API.GetUserData(!session.Equals(string.Empty) ? session : _Session);
-            if (response.Reason == "error_getting_data")
+            if (response.Reason == API.ConnectionError)
                 return UserDataResult.BadConnection;
             if (response.Data)
             {
