@@ -113,7 +113,7 @@ namespace CyneNex.Sources.Minecraft
 
 				if (debugEnabled)
 				{
-					Logger.AddToLog("Start minecraft with arguments:" + Regex.Replace(args, @"(--accessToken|--session) \S+", "$1 ***"), MessageType.INFO);
+					Logger.AddToLog("Start minecraft with arguments:" + Regex.Replace(args, $@"({Arguments.TOKEN}|{Arguments.TOKEN_LEGACY}) \S+", "$1 ***"), MessageType.INFO);
 				}
 
 				new Process
@@ -302,12 +302,12 @@ namespace CyneNex.Sources.Minecraft
 				.AddJava("-Djava.library.path", $"\"{Directory + NativesPath}\"")
 				.AddJava("-Dminecraft.client.jar", $"\"{minecraftJarPath}\"")
 				.SetMainClass(MainClass)
-				.Add("--assetsDir", $"\"{Config.RootDirectory + AssetPath}\"")
-				.Add("--assetIndex", Assets)
-				.Add("--gameDir", $"\"{Directory.TrimEnd('\\')}\"")
-				.Add("--uuid", Config.CurrentUser.UUID)
-				.Add("--username", Config.CurrentUser.Login ?? "player")
-				.Add(Legacy ? "--session" : "--accessToken",
+				.Add(Arguments.ASSETS_DIR, $"\"{Config.RootDirectory + AssetPath}\"")
+				.Add(Arguments.ASSETS_INDEX, Assets)
+				.Add(Arguments.GAME_DIR, $"\"{Directory.TrimEnd('\\')}\"")
+				.Add(Arguments.UUID, Config.CurrentUser.UUID)
+				.Add(Arguments.USERNAME, Config.CurrentUser.Login ?? "player")
+				.Add(Legacy ? Arguments.TOKEN_LEGACY : Arguments.TOKEN,
 					token.Equals(string.Empty) ? Config.CurrentUser.Session : token)
 				.Add(MinecraftParameters);
 
@@ -322,8 +322,8 @@ namespace CyneNex.Sources.Minecraft
 
 			if (Config.Manager.IsCustomResolution())
 			{
-				result.Add("--width", Config.Manager.GetWindowWidth());
-				result.Add("--height", Config.Manager.GetWindowHeight());
+				result.Add(Arguments.WIDTH, Config.Manager.GetWindowWidth());
+				result.Add(Arguments.HEIGHT, Config.Manager.GetWindowHeight());
 			}
 
 			return result;
@@ -332,11 +332,11 @@ namespace CyneNex.Sources.Minecraft
 		private Arguments CreateStartArguments(string token, string server, string port)
 		{
 			var arguments = CreateStartArguments(token)
-				.Add("--server", server);
+				.Add(Arguments.SERVER, server);
 
 			if(!port.Equals("25565"))
 			{
-				arguments.Add("--port", port);
+				arguments.Add(Arguments.PORT, port);
 			}
 
 			return arguments;
