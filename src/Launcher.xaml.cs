@@ -526,19 +526,19 @@ namespace CyneNex
             WindowHeight.IsEnabled = false;
         }
 
-        bool IsNumericKey(Key key)
+        bool IsNotNumericKey(Key key)
         {
             return (key < Key.D0 || key > Key.D9) && (key < Key.NumPad0 || key > Key.NumPad9);
         }
 
         void WindowWidth_KeyDown(object sender, KeyEventArgs e)
         {
-            e.Handled = IsNumericKey(e.Key);
+            e.Handled = IsNotNumericKey(e.Key);
         }
 
         void WindowHeight_KeyDown(object sender, KeyEventArgs e)
         {
-            e.Handled = IsNumericKey(e.Key);
+            e.Handled = IsNotNumericKey(e.Key);
         }
 
         void WindowWidth_Changed(object sender, TextChangedEventArgs e)
@@ -552,10 +552,10 @@ namespace CyneNex
 
         void WindowHeight_Changed(object sender, TextChangedEventArgs e)
         {
-            int Width;
-            if (int.TryParse(WindowHeight.Text, out Width) && Width >= 480 && Width <= 4320)
+            int Height;
+            if (int.TryParse(WindowHeight.Text, out Height) && Height >= 480 && Height <= 4320)
             {
-                Config.Manager.SetWindowHeight(Width);
+                Config.Manager.SetWindowHeight(Height);
             }
         }
 
@@ -649,12 +649,12 @@ namespace CyneNex
             mainborder.Background = (SolidColorBrush)FindResource("DefaultDarkColor");
             mainborder.Cursor = Cursors.Hand;
             mainborder.ClipToBounds = true;
-            Grid MainGrid = new Grid();
-            mainborder.Child = MainGrid;
-            Button StartButton = Helper.Clone((Button)FindResource("StartClientButton"));
-            StartButton.Click += CreateMineNewClient;
-            MainGrid.Children.Add(Helper.Clone((System.Windows.Shapes.Path)FindResource("AddPath")));
-            MainGrid.Children.Add(StartButton);
+            Grid CardGrid = new Grid();
+            mainborder.Child = CardGrid;
+            Button AddButton = Helper.Clone((Button)FindResource("StartClientButton"));
+            AddButton.Click += CreateMineNewClient;
+            CardGrid.Children.Add(Helper.Clone((System.Windows.Shapes.Path)FindResource("AddPath")));
+            CardGrid.Children.Add(AddButton);
             ClientsPanel.Children.Add(mainborder);
             return mainborder;
         }
@@ -681,8 +681,8 @@ namespace CyneNex
             }
             mainborder.Cursor = Cursors.Hand;
             mainborder.ClipToBounds = true;
-            Grid MainGrid = new Grid();
-            mainborder.Child = MainGrid;
+            Grid CardGrid = new Grid();
+            mainborder.Child = CardGrid;
             Border ClientDescBorder = new Border();
             ClientDescBorder.VerticalAlignment = VerticalAlignment.Top;
             ClientDescBorder.Margin = new Thickness(0.0, 25.0, 0.0, 0.0);
@@ -697,7 +697,7 @@ namespace CyneNex
             ClientDesc.Foreground = (SolidColorBrush)FindResource("DefaultLightColor");
             ClientDesc.FontSize = 12.0;
             ClientDescBorder.Child = ClientDesc;
-            MainGrid.Children.Add(ClientDescBorder);
+            CardGrid.Children.Add(ClientDescBorder);
             if (File.Exists(client.Directory + client.ID + ".png"))
             {
                 Image Logo = new Image();
@@ -707,7 +707,7 @@ namespace CyneNex
                 Logo.Width = 210.0;
                 Logo.Height = 70.0;
                 Logo.Source = new BitmapImage(new Uri(client.Directory + client.ID + ".png"));
-                MainGrid.Children.Add(Logo);
+                CardGrid.Children.Add(Logo);
             }
             Border ClientTitleBorder = new Border();
             ClientTitleBorder.VerticalAlignment = VerticalAlignment.Top;
@@ -722,19 +722,19 @@ namespace CyneNex
             ClientTitle.Foreground = (SolidColorBrush)FindResource("DefaultLightColor");
             ClientTitle.FontSize = 14.0;
             ClientTitleBorder.Child = ClientTitle;
-            MainGrid.Children.Add(ClientTitleBorder);
+            CardGrid.Children.Add(ClientTitleBorder);
             Button StartButton = Helper.Clone((Button)FindResource("StartClientButton"));
             StartButton.Content = Helper.Clone((System.Windows.Shapes.Path)FindResource("StartPath"));
             StartButton.Tag = client.ID;
             StartButton.Click += startButton_Click;
-            MainGrid.Children.Add(StartButton);
+            CardGrid.Children.Add(StartButton);
             Button EditButton = Helper.Clone((Button)FindResource("EditClientButton"));
             EditButton.IsEnabled = false;
             EditButton.ToolTip = "Редактирование клиентов временно недоступно";
             EditButton.Tag = client.ID;
             EditButton.Click += editButton_Click;
             EditButton.Content = Helper.Clone((System.Windows.Shapes.Path)FindResource("EditPath"));
-            MainGrid.Children.Add(EditButton);
+            CardGrid.Children.Add(EditButton);
             ClientsPanel.Children.Add(mainborder);
             return mainborder;
         }
@@ -816,38 +816,38 @@ namespace CyneNex
 
         void OnClientUpdated(CompleteUpdateArgs arg)
         {
-            string Handler = string.Empty;
+            string ResultText = string.Empty;
             switch (arg.Result)
             {
                 case ClientUpdateResult.Completed:
-                    Handler = "Обновление успешно завершено!";
+                    ResultText = "Обновление успешно завершено!";
                     break;
 
                 case ClientUpdateResult.Canceled:
-                    Handler = "Обновление отменено";
+                    ResultText = "Обновление отменено";
                     break;
 
                 case ClientUpdateResult.ClientNotFouded:
-                    Handler = "Клиент не найден";
+                    ResultText = "Клиент не найден";
                     break;
 
                 case ClientUpdateResult.DownloadingError:
-                    Handler = "Ошибка загрузки клиента";
+                    ResultText = "Ошибка загрузки клиента";
                     break;
 
                 case ClientUpdateResult.ParsingError:
-                    Handler = "Внутрення ошибка клиента";
+                    ResultText = "Внутрення ошибка клиента";
                     break;
 
                 case ClientUpdateResult.AssetUpdatingError:
-                    Handler = "Ошибка обновления ассетов";
+                    ResultText = "Ошибка обновления ассетов";
                     break;
 
                 case ClientUpdateResult.Error:
-                    Handler = "Ошибка обновления!";
+                    ResultText = "Ошибка обновления!";
                     break;
             }
-            AddToUIConsole(Handler);
+            AddToUIConsole(ResultText);
             Animations.HideAnimation(UpdateProgress);
             Animations.HideAnimation(ButtonStopUpdate);
             this.Dispatcher.Invoke(new Action(() =>
@@ -885,7 +885,7 @@ namespace CyneNex
                 {
                     WindowsTaskBar.ProgressState = TaskbarItemProgressState.Error;
                     UpdateAction.Content = "Ошибка";
-                    UpdateDescription.Content = Handler;
+                    UpdateDescription.Content = ResultText;
                     UpdaterGrid.Background = (FindResource("DefaultDarkErrorColor") as SolidColorBrush);
                     Animations.HideAnimation(UpdateProgress);
                     Animations.HideAnimation(ButtonStopUpdate);
@@ -918,7 +918,7 @@ namespace CyneNex
             Process.Start("https://game-portal.example/faq/article/15");
         }
 
-        void faq3_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        void RegisterLink_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             Process.Start("https://game-portal.example/register");
         }

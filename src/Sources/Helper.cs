@@ -8,25 +8,25 @@ namespace CyneNex.Sources
 {
     class Helper
     {
-        public static string GetMD5HashFile(string FileDirectory)
+        public static string GetMD5HashFile(string FilePath)
         {
             try
             {
                 using (MD5 md5 = new MD5CryptoServiceProvider())
                 {
-                    return BitConverter.ToString(md5.ComputeHash(File.ReadAllBytes(FileDirectory))).Replace("-", "");
+                    return BitConverter.ToString(md5.ComputeHash(File.ReadAllBytes(FilePath))).Replace("-", "");
                 }
             }
             catch (Exception) { return string.Empty; }
         }
 
-        public static string GetSha1HashFile(string FileDirectory)
+        public static string GetSha1HashFile(string FilePath)
         {
             try
             {
                 using (SHA1 sha = new SHA1CryptoServiceProvider())
                 {
-                    return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(FileDirectory))).Replace("-", "");
+                    return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(FilePath))).Replace("-", "");
                 }
             }
             catch (Exception) { return string.Empty; }

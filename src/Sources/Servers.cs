@@ -8,16 +8,16 @@ namespace CyneNex.Sources
 {
     class Servers
     {
-        const int _Timeout = 15000;
-        private Timer _OnUpdate;
+        const int _UpdateInterval = 15000;
+        private Timer _UpdateTimer;
         public delegate void OnUpdateContainer(UpdateServerArgs e);
         public event OnUpdateContainer OnUpdate;
 
-        public Servers() => _OnUpdate = new Timer(UpdateServerList, null, Timeout.Infinite, _Timeout);
+        public Servers() => _UpdateTimer = new Timer(UpdateServerList, null, Timeout.Infinite, _UpdateInterval);
 
-        public void StopUpdateServers() => _OnUpdate.Change(0, Timeout.Infinite);
+        public void StopUpdateServers() => _UpdateTimer.Change(0, Timeout.Infinite);
 
-        public void StartUpdateServers() => _OnUpdate.Change(0, _Timeout);
+        public void StartUpdateServers() => _UpdateTimer.Change(0, _UpdateInterval);
 
         private void UpdateServerList(Object stateInfo)
         {           

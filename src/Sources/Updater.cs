@@ -107,7 +107,7 @@ namespace CyneNex.Sources
             {
                 // Прерывание потока
                 po.CancellationToken.ThrowIfCancellationRequested();
-                bool err = false;
+                bool canceled = false;
                 // Подготовка директории
                 string path = Path.GetDirectoryName(file.Path);
                 if (Directory.Exists(path))
@@ -141,7 +141,7 @@ namespace CyneNex.Sources
                                 }
                                 catch (OperationCanceledException)
                                 {
-                                    err = true;
+                                    canceled = true;
                                     break;
                                 }
                             }
@@ -149,7 +149,7 @@ namespace CyneNex.Sources
                     }
                 }
                 // Проверка на прерванный
-                if (err)
+                if (canceled)
                     throw new OperationCanceledException();
                 // Добавление к загруженным
                 Interlocked.Increment(ref DownloadedFiles);
