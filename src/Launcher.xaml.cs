@@ -490,15 +490,15 @@ namespace CyneNex
                 Animations.ShowAnimation(SettingsGrid, 0.2f);
                 ButtonSettings.Background = (FindResource("ButtonBackgroundPressed") as SolidColorBrush);
                 bool isCustomResolution = Config.Manager.IsCustomResolution();
-                CustomResolution.IsChecked = new bool?(isCustomResolution);
+                CustomResolution.IsChecked = isCustomResolution;
                 WindowWidth.IsEnabled = isCustomResolution;
                 WindowWidth.Text = Config.Manager.GetWindowWidth();
                 WindowHeight.IsEnabled = isCustomResolution;
                 WindowHeight.Text = Config.Manager.GetWindowHeight();
                 SliderMemory.Value = Config.Manager.GetAllocatedMemory(1536);
                 AllocatedMemory.Content = Config.Manager.GetAllocatedMemory(1536) + " MB";
-                UsePortableJava.IsChecked = new bool?(Config.Manager.IsUsingPortableJava(true));
-                UseAlternativeAssetsServer.IsChecked = new bool?(Config.Manager.IsUsingAlternativeAssetsServer());
+                UsePortableJava.IsChecked = Config.Manager.IsUsingPortableJava(true);
+                UseAlternativeAssetsServer.IsChecked = Config.Manager.IsUsingAlternativeAssetsServer();
                 VersionLabel.Content = "Версия " + Config.Version;
             }
             SettingsOpen = !SettingsOpen;
@@ -570,7 +570,7 @@ namespace CyneNex
                     return;
                 }
                 Config.Manager.SetUsingPortableJava(false);
-                UsePortableJava.IsChecked = new bool?(false);
+                UsePortableJava.IsChecked = false;
                 return;
             }
             Config.Manager.SetUsingPortableJava(true);

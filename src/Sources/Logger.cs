@@ -21,7 +21,6 @@ namespace CyneNex.Sources
                 using (StreamWriter addLogToFile = new StreamWriter(LogFileDirectory + LogFileName, true, Encoding.UTF8))
                 {
                     addLogToFile.WriteLine("[{0:dd.MM.yyyy HH:mm:ss}][{1}][{2}] {3}", DateTime.Now.ToString(), Config.Version, messageType.ToString("g"), message.Trim());
-                    addLogToFile.Close();
                 }
             }
             catch { }
@@ -62,8 +61,7 @@ namespace CyneNex.Sources
                 List<string> strList = File.ReadAllLines(LogFileDirectory + LogFileName, Encoding.UTF8).ToList();
                 if (strList.Count >= LogLength)
                 {
-                    int count = strList.Count;
-                    strList.RemoveRange(0, count - LogLength + 1);
+                    strList.RemoveRange(0, strList.Count - LogLength + 1);
                     File.WriteAllLines(LogFileDirectory + LogFileName, strList, Encoding.UTF8);
                 }
             }
@@ -77,9 +75,7 @@ namespace CyneNex.Sources
             string errorMessage = string.Format("Report from: {0};\r\n =======\r\n", Config.CurrentUser.Login);
             foreach (KeyValuePair<string, int> keyValuePair in Messages)
             {
-                string key = keyValuePair.Key;
-                int count = keyValuePair.Value;
-                errorMessage += string.Format("• {0} [{1}];\r\n", (object)key, (object)count);
+                errorMessage += string.Format("• {0} [{1}];\r\n", keyValuePair.Key, keyValuePair.Value);
             }
             if (Config.APIHandler != null)
             {

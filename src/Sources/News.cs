@@ -12,7 +12,7 @@ namespace CyneNex.Sources
         public delegate void MethodContainer();
         public event MethodContainer onLoadNews;
         private List<APIArticle> articles;
-        private string CacheFile => $"{Config.LauncherDirectory}{"news.cache"}";
+        private string CacheFile => $"{Config.LauncherDirectory}news.cache";
         public List<APIArticle> AvialableNews => articles;
 
         public void LoadNews() => new Thread(FetchNews).Start();

@@ -40,7 +40,7 @@ namespace CyneNex.Sources
         {
             try
             {
-                HttpWebRequest fileToReq = (HttpWebRequest) HttpWebRequest.Create($"{Config.AssetIndexAddress}{index.Version}.json");
+                HttpWebRequest fileToReq = WebRequest.CreateHttp($"{Config.AssetIndexAddress}{index.Version}.json");
                 fileToReq.UserAgent = Config.UserAgent;
                 fileToReq.Headers.Add("Accept-Encoding", "gzip, deflate");
                 fileToReq.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
@@ -129,12 +129,10 @@ namespace CyneNex.Sources
                         using (FileStream fileStream = File.OpenWrite(file.Path))
                         {
                             int bytesRead;
-                            int totalBytesRead = 0;
                             byte[] buffer = new byte[81920];
                             while ((bytesRead = resStream.Read(buffer, 0, buffer.Length)) != 0)
                             {
                                 fileStream.Write(buffer, 0, bytesRead);
-                                totalBytesRead += bytesRead;
                                 try
                                 {
                                     po.CancellationToken.ThrowIfCancellationRequested();
@@ -186,6 +184,6 @@ namespace CyneNex.Sources
             this.CompletedFiles = CompletedFiles;
         }
 
-        public float ProgressPercentage => (float) CompletedFiles / (float) CountOfFiles * 100;
+        public float ProgressPercentage => (float) CompletedFiles / CountOfFiles * 100;
     }
 }

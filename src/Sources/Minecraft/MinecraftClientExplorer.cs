@@ -35,8 +35,7 @@ namespace CyneNex.Sources.Minecraft
             {
                 json = File.ReadAllText(file, Encoding.UTF8);
 
-                JavaScriptSerializer serializer = new JavaScriptSerializer();
-                client = (MinecraftClient)serializer.Deserialize(json, typeof(MinecraftClient));
+                client = new JavaScriptSerializer().Deserialize<MinecraftClient>(json);
 
                 //Если хоть какая то из моделей была загружена неуспешно, то выкидывается исключение
                 if (!client.CanStart())
@@ -113,8 +112,7 @@ namespace CyneNex.Sources.Minecraft
 
         public void UpdateClientAsync(string ClientName)
         {
-            Thread tr = new Thread(new ParameterizedThreadStart(UpdateClient));
-            tr.Start(ClientName);
+            new Thread(UpdateClient).Start(ClientName);
         }
 
         public void CancellUpdate()
@@ -133,8 +131,7 @@ namespace CyneNex.Sources.Minecraft
 
             if (!clientHashResponse.Status)
             {
-                CompleteUpdateArgs arg = new CompleteUpdateArgs(ClientUpdateResult.ClientNotFouded);
-                OnClientUpdated(arg);
+                OnClientUpdated(new CompleteUpdateArgs(ClientUpdateResult.ClientNotFouded));
                 return;
             }
 
@@ -144,8 +141,7 @@ namespace CyneNex.Sources.Minecraft
 
                 if (!result)
                 {
-                    CompleteUpdateArgs arg = new CompleteUpdateArgs(ClientUpdateResult.DownloadingError);
-                    OnClientUpdated(arg);
+                    OnClientUpdated(new CompleteUpdateArgs(ClientUpdateResult.DownloadingError));
                     return;
                 }
             }
@@ -154,8 +150,7 @@ namespace CyneNex.Sources.Minecraft
             try { client = LoadClient(clientName); }
             catch
             {
-                CompleteUpdateArgs arg = new CompleteUpdateArgs(ClientUpdateResult.ParsingError);
-                OnClientUpdated(arg);
+                OnClientUpdated(new CompleteUpdateArgs(ClientUpdateResult.ParsingError));
                 return;
             }
 
@@ -193,8 +188,7 @@ namespace CyneNex.Sources.Minecraft
             }
             else
             {
-                CompleteUpdateArgs arg = new CompleteUpdateArgs(ClientUpdateResult.Completed, client);
-                OnClientUpdated(arg);
+                OnClientUpdated(new CompleteUpdateArgs(ClientUpdateResult.Completed, client));
             }
         }
 
@@ -254,7 +248,7 @@ namespace CyneNex.Sources.Minecraft
 
         public float ProgressPercentage
         {
-            get { return ((float)CountOfDownloadedFiles / (float)CountOfFiles) * 100; }
+            get { return ((float)CountOfDownloadedFiles / CountOfFiles) * 100; }
         }
 
         public UpdateArgs(int CountOfFiles, int CountOfDownloadedFiles)
