@@ -1,5 +1,3 @@
-using System.Windows;
-
 namespace CyneNex.Sources
 {
 	enum MessageType { INFO, ERROR, WARNING }

@@ -20,12 +20,11 @@ namespace CyneNex.ViewModels
 
 			foreach (ServerViewModel model in Servers)
 			{
-				var current = model;
 				bool deleted = true;
 
 				foreach (ServerModel server in servers)
 				{
-					if (current.Id == server.Id)
+					if (model.Id == server.Id)
 					{
 						deleted = false;
 						break;
@@ -34,7 +33,7 @@ namespace CyneNex.ViewModels
 
 				if (deleted)
 				{
-					toRemove.Add(current);
+					toRemove.Add(model);
 				}
 			}
 
@@ -46,14 +45,13 @@ namespace CyneNex.ViewModels
 			//А так же обновление уже имеющихся серверов
 			foreach (ServerModel server in servers)
 			{
-				var current = server;
 				bool added = false;
 
 				foreach (ServerViewModel model in Servers)
 				{
-					if (model.Id == current.Id)
+					if (model.Id == server.Id)
 					{
-						model.Sync(current);
+						model.Sync(server);
 						added = true;
 						break;
 					}
@@ -61,7 +59,7 @@ namespace CyneNex.ViewModels
 
 				if(!added)
 				{
-					Servers.Add(new ServerViewModel(current));
+					Servers.Add(new ServerViewModel(server));
 				}
 			}
 		}
