@@ -16,7 +16,7 @@ namespace CyneNex.Sources
         public override bool Equals(object obj)
         {
             ReportMessage other = obj as ReportMessage;
-            return other != null && other.Message.Equals(Message) && other.Type.Equals(Type);
+            return other != null && string.Equals(other.Message, Message) && other.Type.Equals(Type);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace CyneNex.Sources
 
         public Servers() => _UpdateTimer = new Timer(UpdateServerList, null, Timeout.Infinite, _UpdateInterval);
 
-        public void StopUpdateServers() => _UpdateTimer.Change(0, Timeout.Infinite);
+        public void StopUpdateServers() => _UpdateTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
         public void StartUpdateServers() => _UpdateTimer.Change(0, _UpdateInterval);
 

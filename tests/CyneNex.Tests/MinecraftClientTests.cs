@@ -32,6 +32,7 @@ namespace CyneNex.Tests
         public void ScanUserClientsListsTheClientsThatLoad()
         {
             MinecraftClient client = Client("vanilla");
+            client.Download.Optional = null;
             Directory.CreateDirectory(Root + "versions/vanilla");
             Assert.True(client.Save());
             Write(Root + "versions/broken/broken.json", "{ not json");

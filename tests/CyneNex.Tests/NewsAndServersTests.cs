@@ -40,10 +40,12 @@ namespace CyneNex.Tests
         {
             StartServer();
             List<ServerModel> list = null;
+            int updates = 0;
             ManualResetEvent updated = new ManualResetEvent(false);
             Servers servers = new Servers();
             servers.OnUpdate += e =>
             {
+                Interlocked.Increment(ref updates);
                 if (e.AvailaibleServers == null || updated.WaitOne(0))
                     return;
                 list = e.AvailaibleServers;
@@ -53,6 +55,9 @@ namespace CyneNex.Tests
 
             Assert.True(updated.WaitOne(10000));
             servers.StopUpdateServers();
+            int updatesAtStop = updates;
+            Thread.Sleep(1000);
+            Assert.Equal(updatesAtStop, updates);
             Assert.Equal(new[] { "Classic", "Creative" }, list.Select(server => server.Name));
             Assert.Equal(25566, list[1].Port);
         }

@@ -20,5 +20,12 @@ namespace CyneNex.Tests
             Assert.Contains("[error] Report from: player;", reports);
             Assert.Single(reports.Split('\n'), line => line.Contains("• Не удалось обновить файл: mods/a.jar [2];"));
         }
+
+        [Fact]
+        public void ReportMessagesWithoutTextCompare()
+        {
+            Assert.False(new ReportMessage(MessageType.ERROR, "a").Equals(new ReportMessage(MessageType.ERROR, null)));
+            Assert.True(new ReportMessage(MessageType.ERROR, null).Equals(new ReportMessage(MessageType.ERROR, null)));
+        }
     }
 }

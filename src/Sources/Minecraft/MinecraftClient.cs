@@ -272,7 +272,6 @@ namespace CyneNex.Sources.Minecraft
 		public bool CanStart()
         {
             return Download != null
-				&& Download.Optional != null
 				&& Download.Required != null
 
 				&& NativesPath != null
